@@ -188,6 +188,8 @@ public class NetworkTests
         var granted = Grants(again);
         again.Invoke(HitSuccess, 7L);
         ConfirmHit(hostBegun);
+        again.Invoke(HitStart, 8L, new ObjectId(boar.GetZDOID()), new ObjectId(theirs.GetZDOID()), 100.0);
+        again.Invoke(HitSuccess, 8L);
         Assert.Empty(granted);
 
         long first = BeginHit(boar, me), later;
