@@ -9,7 +9,8 @@ namespace SecondaryAttacks
     internal static class HarmonyExtensions
     {
         /// <summary>
-        /// Removes every patch made under this instance's id and leaves other ids' patches.
+        /// Removes every patch method registered under this instance's id, from each method it
+        /// patches; another id's patches stay unless they register that same patch method.
         /// </summary>
         internal static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
     }
