@@ -66,11 +66,10 @@ namespace SecondaryAttacks
                 try
                 {
                     api.AmmoSaved.SetValue(null, saved);
-                    Attack earlier;
                     // Short-circuits: KeepLoaded only runs when Shot returns true. The Player cast
                     // relies on callers having passed HandlesBurst, which only accepts the local
                     // player.
-                    preserve = !api.MagazineShot(attack, out earlier) ||
+                    preserve = !api.MagazineShot(attack, out _) ||
                         !api.MagazineKeepLoaded((Player)Character(attack));
                 }
                 catch
@@ -443,8 +442,7 @@ namespace SecondaryAttacks
             ZNetView view = __0.GetComponent<ZNetView>();
             var zdo = view && view.IsValid() ? view.GetZDO() : null;
             if (zdo == null || zdo.GetLong("pt_tamer") != 0) return true;
-            Player summoner;
-            if (!SubSummonSystem.TryResolveSummoner(__0.GetComponent<Character>(), out summoner))
+            if (!SubSummonSystem.TryResolveSummoner(__0.GetComponent<Character>(), out Player summoner))
                 return true;
             __result = summoner;
             return false;
@@ -553,7 +551,7 @@ namespace SecondaryAttacks
         internal static int RollAmmoCost(Attack attack, int count)
         {
             if (!HandlesBurst(attack)) return count;
-            Api api = _api; object using_ = api.UsingAmmo.GetValue(null), saved = api.AmmoSaved.GetValue(null),
+            Api api = _api; object usingAmmo = api.UsingAmmo.GetValue(null), saved = api.AmmoSaved.GetValue(null),
                 weapon = api.AmmoWeapon?.GetValue(null);
             try
             {
@@ -571,7 +569,7 @@ namespace SecondaryAttacks
             }
             finally
             {
-                api.UsingAmmo.SetValue(null, using_);
+                api.UsingAmmo.SetValue(null, usingAmmo);
                 api.AmmoSaved.SetValue(null, saved);
                 api.AmmoWeapon?.SetValue(null, weapon);
             }
@@ -598,7 +596,7 @@ namespace SecondaryAttacks
                     _reloads.Add(attack, new ReloadState { Reset = !preserve });
             }
             Attack previous = _manualCall;
-            int saved_bursts = BurstsFired(attack);
+            int savedBursts = BurstsFired(attack);
             try
             {
                 _manualCall = attack;
@@ -611,7 +609,7 @@ namespace SecondaryAttacks
             finally
             {
                 _manualCall = previous;
-                BurstsFired(attack) = saved_bursts;
+                BurstsFired(attack) = savedBursts;
             }
         }
         /// <summary>
