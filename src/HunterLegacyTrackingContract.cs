@@ -18,7 +18,7 @@ using HarmonyLib;
 
 namespace SecondaryAttacks
 {
-    // Scenario: an unrelated or encrypted Hunter_Legacy build may reuse these metadata
+    // An unrelated or encrypted Hunter_Legacy build may reuse these metadata
     // identifiers, patch ammo override methods, or create attacks during another mod's
     // static initialization. Inspect its official IL and install the bridge only when the
     // tracking dictionary and its complete Clone/Start/Stop read-write sequence are exact.
@@ -208,8 +208,8 @@ namespace SecondaryAttacks
                     return false;
                 }
                 // GetPatchInfo returns null for an unpatched callback, which passes this check.
-                var before = Harmony.GetPatchInfo(callback);
-                if (before != null && AllPatches(before).Any())
+                var callbackPatches = Harmony.GetPatchInfo(callback);
+                if (callbackPatches != null && AllPatches(callbackPatches).Any())
                 {
                     reason = "Hunter's " + callback.DeclaringType?.Name + "." + callback.Name + " callback is itself patched.";
                     return false;
@@ -332,11 +332,11 @@ namespace SecondaryAttacks
                 string operation = instruction.opcode.Name;
                 // Short-form opcode spelling is irrelevant to the contract. Compare semantic
                 // operation forms while retaining ordinary branch/member/operand validation.
-                if (operation.EndsWith(".s", System.StringComparison.Ordinal)) operation = operation.Substring(0, operation.Length - 2);
+                if (operation.EndsWith(".s", StringComparison.Ordinal)) operation = operation.Substring(0, operation.Length - 2);
                 object operand = instruction.operand;
                 foreach (var prefix in new[] { "ldarg", "ldloc", "stloc", "ldloca" })
                 {
-                    if (!operation.StartsWith(prefix + ".", System.StringComparison.Ordinal)) continue;
+                    if (!operation.StartsWith(prefix + ".", StringComparison.Ordinal)) continue;
                     // Macro forms such as stloc.3 carry the index in the opcode name; parsing it
                     // makes them equal to stloc 3.
                     operand = int.Parse(operation.Substring(prefix.Length + 1));
@@ -348,16 +348,16 @@ namespace SecondaryAttacks
                     // Harmony supplies the index as a local variable object, a ParameterInfo or an
                     // integer.
                     int normalized = operand is LocalVariableInfo local ? local.LocalIndex :
-                        operand is ParameterInfo parameter ? parameter.Position : System.Convert.ToInt32(operand);
+                        operand is ParameterInfo parameter ? parameter.Position : Convert.ToInt32(operand);
                     if (operation != "ldarg")
                     {
-                        if (!locals.TryGetValue(normalized, out var item)) locals[normalized] = item = locals.Count;
-                        normalized = item;
+                        if (!locals.TryGetValue(normalized, out var order)) locals[normalized] = order = locals.Count;
+                        normalized = order;
                     }
                     output.Add(operation + " " + normalized);
                 }
-                else if (operation == "ldc.i4" && (System.Convert.ToInt32(operand) == 0 || System.Convert.ToInt32(operand) == 1))
-                    output.Add("ldc.i4." + System.Convert.ToInt32(operand));
+                else if (operation == "ldc.i4" && (Convert.ToInt32(operand) == 0 || Convert.ToInt32(operand) == 1))
+                    output.Add("ldc.i4." + Convert.ToInt32(operand));
                 else if (operand is Label label)
                 {
                     Require(branches.TryGetValue(label, out int target), "Unresolved branch target.");
@@ -388,7 +388,7 @@ namespace SecondaryAttacks
         /// Every failure shares this exception type and message prefix, so one catch of
         /// NotSupportedException covers every check.
         /// </summary>
-        private static System.NotSupportedException Unsupported(string reason)
-            => new System.NotSupportedException("Hunter clone tracking contract: " + reason);
+        private static NotSupportedException Unsupported(string reason)
+            => new NotSupportedException("Hunter clone tracking contract: " + reason);
     }
 }
