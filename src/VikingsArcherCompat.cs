@@ -37,7 +37,7 @@ namespace SecondaryAttacks
             Dispose();
             _loaded = Chainloader.PluginInfos.ContainsKey(PluginGuid);
             if (_loaded)
-                SecondaryAttacksPlugin.ModLogger.LogInfo($"Vikings Archer compatibility enabled: all bow-draw weapons keep Archer's attack handling; automatic SA presets and explicit YAML overrides are skipped, including vanilla and other mods' bows.");
+                SecondaryAttacksPlugin.ModLogger.LogInfo("Vikings Archer compatibility enabled: all bow-draw weapons keep Archer's attack handling; automatic SA presets and explicit YAML overrides are skipped, including vanilla and other mods' bows.");
         }
 
         /// <summary>
